@@ -4,10 +4,6 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using PdfSharp.Pdf;
 using RevitView = Autodesk.Revit.DB.View;
@@ -25,6 +21,14 @@ public sealed class ElementsDocument
    [JsonPropertyName("elements")]      public List<BimElement> Elements { get; set; } = new();
 }
 
+public sealed class BimMeta
+{
+   [JsonPropertyName("project_id")]  public string ProjectId  { get; set; } = "";
+   [JsonPropertyName("document_id")] public string DocumentId { get; set; } = "";
+   [JsonPropertyName("exported_at")] public string ExportedAt { get; set; } = "";
+   [JsonPropertyName("producer")]    public string Producer   { get; set; } = "";
+}
+
 public sealed class BimSource
 {
    [JsonPropertyName("version")]          public string? Version { get; set; } 
@@ -32,6 +36,20 @@ public sealed class BimSource
    [JsonPropertyName("id_strategy")]      public string  IdStrategy { get; set; } = "revit-stable-element-id";
    [JsonPropertyName("id_stability_notes")] public string IdStabilityNotes { get; set; }
       = "stable within project file; breaks on Save As, Purge Unused, cross-project copy-paste";
+}
+
+public sealed class BimElement
+{
+   [JsonPropertyName("id")]         public string  Id         { get; set; } = "";
+   [JsonPropertyName("class")]      public string  Class      { get; set; } = "other";
+   [JsonPropertyName("class_hint")] public string? ClassHint  { get; set; }
+   [JsonPropertyName("name")]       public string? Name       { get; set; }
+   /// <summary>
+   /// Id of the element's level in levels.json, such as "level-0001".
+   /// </summary>
+   [JsonPropertyName("level")]      public string? Level      { get; set; }
+   [JsonPropertyName("level_name")] public string? LevelName  { get; set; }
+   [JsonPropertyName("quantities")] public ElementQuantities? Quantities { get; set; }
 }
 
 public sealed class ElementQuantities
@@ -44,6 +62,12 @@ public sealed class ElementQuantities
    /// Lets callers skip writing an empty quantities block; ignored so it never appears in the JSON.
    /// </summary>
    [JsonIgnore]                    public bool      Any       => Area != null || Volume != null || Length != null || Perimeter != null;
+}
+
+public sealed class Quantity
+{
+   [JsonPropertyName("value")] public double Value { get; set; }
+   [JsonPropertyName("unit")]  public string Unit  { get; set; } = "";
 }
 
 public sealed class MarksDocument
@@ -78,6 +102,16 @@ public sealed class ScalesDocument
    [JsonPropertyName("pages")]   public Dictionary<string, PageScale> Pages { get; set; } = new();
 }
 
+public sealed class PageScale
+{
+   [JsonPropertyName("type")]  public string Type  { get; set; } = "ratio";
+   /// <summary>
+   /// The view scale's denominator: 100 for 1:100.
+   /// </summary>
+   [JsonPropertyName("ratio")] public int    Ratio { get; set; }
+   [JsonPropertyName("unit")]  public string Unit  { get; set; } = "";
+}
+
 public sealed class TitleblockDocument
 {
    [JsonPropertyName("bim-pdf")]        public string BimPdf       { get; set; } = "1.0";
@@ -104,6 +138,13 @@ public sealed class LevelsDocument
 {
    [JsonPropertyName("bim-pdf")]  public string  BimPdf { get; set; } = "1.0";
    [JsonPropertyName("levels")]   public List<BimLevel> Levels { get; set; } = new();
+}
+
+public sealed class BimLevel
+{
+   [JsonPropertyName("id")]        public string   Id        { get; set; } = "";
+   [JsonPropertyName("name")]      public string   Name      { get; set; } = "";
+   [JsonPropertyName("elevation")] public Quantity Elevation { get; set; } = new();
 }
 
 // ---------- Category classifier ----------

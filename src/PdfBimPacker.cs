@@ -19,9 +19,10 @@ public static class PdfBimPacker
         var namesArray = new PdfArray(doc);
         var afArray    = new PdfArray(doc);
 
-        // Name-tree pairs are added in input order and never sorted, so callers should pass files
-        // sorted by name. An empty list still writes empty arrays.
-        foreach (var file in sidecarFiles)
+        // A name tree lists its keys in sorted order and readers look them up by binary search,
+        // so the pairs are added in ordinal order of the file name, whatever order the caller
+        // passes. An empty list still writes empty arrays.
+        foreach (var file in sidecarFiles.OrderBy(f => System.IO.Path.GetFileName(f), StringComparer.Ordinal))
         {
             var fileName = System.IO.Path.GetFileName(file);
             var bytes    = File.ReadAllBytes(file);
