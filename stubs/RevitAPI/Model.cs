@@ -11,7 +11,6 @@ public sealed class ElementId : IEquatable<ElementId>
     public bool Equals(ElementId? other) => other is not null && other.Value == Value;
     public override bool Equals(object? obj) => Equals(obj as ElementId);
     public override int GetHashCode() => Value.GetHashCode();
-    public override string ToString() => Value.ToString();
 }
 
 public class Element
@@ -79,14 +78,14 @@ public sealed class XYZ
     public double Z { get; }
 }
 
-/// <summary>A translation by Origin; rotation and scaling are not modelled.</summary>
+/// <summary>A translation; rotation and scaling are not modelled.</summary>
 public sealed class Transform
 {
-    private Transform(XYZ origin) { Origin = origin; }
-    public XYZ Origin { get; }
+    private readonly XYZ _origin;
+    private Transform(XYZ origin) { _origin = origin; }
     public static Transform CreateTranslation(XYZ vector) => new(vector);
-    public Transform Inverse => new(new XYZ(-Origin.X, -Origin.Y, -Origin.Z));
-    public XYZ OfPoint(XYZ point) => new(point.X + Origin.X, point.Y + Origin.Y, point.Z + Origin.Z);
+    public Transform Inverse => new(new XYZ(-_origin.X, -_origin.Y, -_origin.Z));
+    public XYZ OfPoint(XYZ point) => new(point.X + _origin.X, point.Y + _origin.Y, point.Z + _origin.Z);
 }
 
 /// <summary>A box whose Min and Max are given in the coordinates of Transform.</summary>

@@ -19,7 +19,7 @@ internal static class Exports
         return BimExporter.Run(doc, new UIDocument(doc), settings);
     }
 
-    /// <summary>Exports with packing off and reads one sidecar from disk, or null when it was not written.</summary>
+    /// <summary>One sidecar left on disk by an export with packing off, or null when it was not written.</summary>
     public static JsonNode? Sidecar(ExportResult result, string name)
     {
         var path = Path.Combine(result.SidecarDir!, name);
