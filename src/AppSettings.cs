@@ -21,14 +21,9 @@ public sealed class AppSettings
         catch { return new AppSettings(); }
     }
 
-    /// <summary>Best-effort: a settings file that cannot be written never fails the export.</summary>
     public void Save()
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
-        }
-        catch { }
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
     }
 }

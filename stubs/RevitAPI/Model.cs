@@ -31,7 +31,7 @@ public sealed class Category
 {
     public ElementId Id { get; set; } = new(-1);
     public string Name { get; set; } = "";
-    public CategoryType CategoryType { get; set; } = CategoryType.Model;
+    public CategoryType CategoryType => CategoryType.Model;
 }
 
 public enum CategoryType { Model }
