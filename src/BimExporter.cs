@@ -359,9 +359,13 @@ namespace BimPdfAddin
                         if (cat == null || cat.CategoryType != CategoryType.Model) continue;
                         var bbox = el.get_BoundingBox(null);
                         if (bbox == null) continue;
-                        // Project crop-local corner points onto sheet plane.
-                        var lo = t.OfPoint(bbox.Min);
-                        var hi = t.OfPoint(bbox.Max);
+                        // Project all eight corners into crop-local space and take their extent:
+                        // under a crop rotated by a non-right angle, two opposite corners do not
+                        // bound the element.
+                        var pts = new[] { bbox.Min.X, bbox.Max.X }.SelectMany(x => new[] { bbox.Min.Y, bbox.Max.Y }
+                            .SelectMany(y => new[] { bbox.Min.Z, bbox.Max.Z }.Select(z => t.OfPoint(new XYZ(x, y, z))))).ToList();
+                        var lo = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z));
+                        var hi = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z));
                         // Dividing the crop-local offset by the view scale shrinks model feet to
                         // paper feet. At 1:100, an element 10 ft from the crop centre lands 0.1 ft
                         // (86.4 pt) from the viewport centre.

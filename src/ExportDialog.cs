@@ -333,6 +333,7 @@ namespace BimPdfAddin
             long key = sheet.Id.Value;
             if (_cache.TryGetValue(key, out string cached))
             {
+                PreviewOverlay.Visibility = Visibility.Collapsed; // a superseded render won't hide it
                 SetImage(cached);
                 return;
             }
@@ -347,8 +348,9 @@ namespace BimPdfAddin
             {
                 if (token != _renderToken) return; // superseded while rendering
                 // The renderer writes into _tempRoot, and the returned path is what SetImage
-                // loads.
-                string p = SheetPreviewRenderer.RenderSheetToPng(_doc, sheet.Id, _tempRoot, _previewIndex, PreviewPixels);
+                // loads. The slot is the sheet's id, so rendering one sheet never clears another
+                // sheet's cached PNG when the list changes and a list position is reused.
+                string p = SheetPreviewRenderer.RenderSheetToPng(_doc, sheet.Id, _tempRoot, (int)key, PreviewPixels);
                 // The result is cached even when superseded, so the work isn't wasted when the
                 // user returns to this sheet. A null path is cached too, so a sheet that failed to
                 // render keeps showing the placeholder until Refresh.

@@ -13,7 +13,7 @@ public static class SheetPreviewRenderer
         try
         {
             // The folder is cleared first so the later PNG search cannot pick up a file left by an
-            // earlier sheet in the same slot.
+            // earlier render in the same slot.
             if (Directory.Exists(outDir)) Directory.Delete(outDir, recursive: true);
             Directory.CreateDirectory(outDir);
 

@@ -78,14 +78,45 @@ public sealed class XYZ
     public double Z { get; }
 }
 
-/// <summary>A translation; rotation and scaling are not modelled.</summary>
+/// <summary>A rigid transform: a rotation (the basis vectors) followed by a translation; scaling is not modelled.</summary>
 public sealed class Transform
 {
-    private readonly XYZ _origin;
-    private Transform(XYZ origin) { _origin = origin; }
-    public static Transform CreateTranslation(XYZ vector) => new(vector);
-    public Transform Inverse => new(new XYZ(-_origin.X, -_origin.Y, -_origin.Z));
-    public XYZ OfPoint(XYZ point) => new(point.X + _origin.X, point.Y + _origin.Y, point.Z + _origin.Z);
+    private readonly XYZ _origin, _x, _y, _z;
+    private Transform(XYZ origin, XYZ x, XYZ y, XYZ z) { _origin = origin; _x = x; _y = y; _z = z; }
+    public static Transform CreateTranslation(XYZ vector) => new(vector, new XYZ(1, 0, 0), new XYZ(0, 1, 0), new XYZ(0, 0, 1));
+
+    /// <summary>A rotation by angle (radians) about a unit axis through the origin (Rodrigues' formula).</summary>
+    public static Transform CreateRotation(XYZ axis, double angle)
+    {
+        double c = Math.Cos(angle), s = Math.Sin(angle);
+        XYZ Rotate(XYZ v)
+        {
+            double d = (axis.X * v.X + axis.Y * v.Y + axis.Z * v.Z) * (1 - c);
+            return new XYZ(
+                v.X * c + (axis.Y * v.Z - axis.Z * v.Y) * s + axis.X * d,
+                v.Y * c + (axis.Z * v.X - axis.X * v.Z) * s + axis.Y * d,
+                v.Z * c + (axis.X * v.Y - axis.Y * v.X) * s + axis.Z * d);
+        }
+        return new(new XYZ(0, 0, 0), Rotate(new XYZ(1, 0, 0)), Rotate(new XYZ(0, 1, 0)), Rotate(new XYZ(0, 0, 1)));
+    }
+
+    // The basis is orthonormal, so the inverse rotation is its transpose.
+    public Transform Inverse
+    {
+        get
+        {
+            var x = new XYZ(_x.X, _y.X, _z.X);
+            var y = new XYZ(_x.Y, _y.Y, _z.Y);
+            var z = new XYZ(_x.Z, _y.Z, _z.Z);
+            var o = new Transform(new XYZ(0, 0, 0), x, y, z).OfPoint(_origin);
+            return new(new XYZ(-o.X, -o.Y, -o.Z), x, y, z);
+        }
+    }
+
+    public XYZ OfPoint(XYZ p) => new(
+        _origin.X + p.X * _x.X + p.Y * _y.X + p.Z * _z.X,
+        _origin.Y + p.X * _x.Y + p.Y * _y.Y + p.Z * _z.Y,
+        _origin.Z + p.X * _x.Z + p.Y * _y.Z + p.Z * _z.Z);
 }
 
 /// <summary>A box whose Min and Max are given in the coordinates of Transform.</summary>

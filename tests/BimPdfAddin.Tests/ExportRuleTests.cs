@@ -71,6 +71,20 @@ public class ExportRuleTests
     }
 
     [Fact]
+    public void MarksOfAViewRotatedByANonRightAngleBoundTheWholeElement()
+    {
+        var doc = new Document();
+        var crop = new BoundingBoxXYZ { Transform = Transform.CreateRotation(new XYZ(0, 0, 1), Math.PI / 4), Min = new XYZ(-50, -50, 0), Max = new XYZ(50, 50, 0) };
+        Place(doc, AddSheet(doc, "A101", "Angled"), ViewType.Section, 100, SheetCenter, crop);
+        AddWall(doc, 0, 0, 10, 10);
+
+        var result = Exports.Run(doc, s => s.NoPack = true);
+
+        // Seen at 45 degrees, the 10 ft square spans 10 * sqrt(2) ft both ways, 122.19 pt at 1:100.
+        Assert.Equal("[259.2,370.91,381.39,493.09]", Items(result, "marks.json", "marks")[0]!["bbox"]!.ToJsonString());
+    }
+
+    [Fact]
     public void ViewsWithoutCropBoxOrScaleAddNothing()
     {
         var doc = new Document();
