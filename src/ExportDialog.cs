@@ -321,7 +321,7 @@ namespace BimPdfAddin
         private void RenderCurrent()
         {
             // Each call takes a new token, so a queued render from an earlier call sees a
-            // different value at 302 and returns without rendering. Rapid Prev/Next clicks
+            // different value in its token check and returns without rendering. Rapid Prev/Next clicks
             // therefore render only the sheet the user stopped on.
             int token = ++_renderToken;
             if (_previewSheets.Count == 0)
