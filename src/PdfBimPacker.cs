@@ -22,9 +22,9 @@ public static class PdfBimPacker
         // A name tree lists its keys in sorted order and readers look them up by binary search,
         // so the pairs are added in ordinal order of the file name, whatever order the caller
         // passes. An empty list still writes empty arrays.
-        foreach (var file in sidecarFiles.OrderBy(f => System.IO.Path.GetFileName(f), StringComparer.Ordinal))
+        foreach (var file in sidecarFiles.OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
         {
-            var fileName = System.IO.Path.GetFileName(file);
+            var fileName = Path.GetFileName(file);
             var bytes    = File.ReadAllBytes(file);
 
             var stream = new PdfDictionary(doc);
