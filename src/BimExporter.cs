@@ -518,7 +518,7 @@ namespace BimPdfAddin
         private static List<string> WriteSidecars(SidecarDocs docs, string dir)
         {
             var written = new List<string>();
-            void w(string name, object payload)
+            void Write(string name, object payload)
             {
                 // Null payloads are skipped, so only sidecars that exist reach the returned list.
                 // That list is what gets packed, and an empty list skips packing.
@@ -527,13 +527,13 @@ namespace BimPdfAddin
                 File.WriteAllText(path, JsonSerializer.Serialize(payload, payload.GetType(), JsonOpts));
                 written.Add(path);
             }
-            w("elements.json", docs.Elements);
+            Write("elements.json", docs.Elements);
             // Marks are written only when at least one survived projection and MediaBox lookup.
             // Elements are always written.
-            w("marks.json", docs.Marks.Marks.Count > 0 ? docs.Marks : null);
-            w("scales.json", docs.Scales);
-            w("titleblock.json", docs.Titleblock);
-            w("levels.json", docs.Levels);
+            Write("marks.json", docs.Marks.Marks.Count > 0 ? docs.Marks : null);
+            Write("scales.json", docs.Scales);
+            Write("titleblock.json", docs.Titleblock);
+            Write("levels.json", docs.Levels);
             return written;
         }
 
