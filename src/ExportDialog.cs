@@ -118,9 +118,9 @@ namespace BimPdfAddin
         // Individual mode: every non-placeholder sheet, by number, displayed as "Number - Name".
         private void PopulateSheets(Document doc)
         {
-            var nums = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
+            var labels = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                 .Where(s => !s.IsPlaceholder).OrderBy(s => s.SheetNumber).Select(s => s.SheetNumber + " - " + s.Name).ToList();
-            LbSheets.ItemsSource = nums;
+            LbSheets.ItemsSource = labels;
         }
 
         // ------------------------------------------------------------------ events
