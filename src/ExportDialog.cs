@@ -321,8 +321,8 @@ namespace BimPdfAddin
         private void RenderCurrent()
         {
             // Each call takes a new token, so a queued render from an earlier call sees a
-            // different value in its token check and returns without rendering. Rapid Prev/Next clicks
-            // therefore render only the sheet the user stopped on.
+            // different value in its token check and returns without rendering. Rapid Prev/Next
+            // clicks therefore render only the sheet the user stopped on.
             int token = ++_renderToken;
             if (_previewSheets.Count == 0)
             {
